@@ -92,7 +92,9 @@ namespace FentaVex
             tray.ContextMenuStrip = menu;
 
             Load += async delegate {
-                float s = DeviceDpi / 96f;
+                // Mono's Windows Forms has no DeviceDpi (per-monitor DPI): the screen's DPI stands in there.
+                var dpi = typeof(Control).GetProperty("DeviceDpi");
+                float s = (dpi != null ? (int)dpi.GetValue(this) : CreateGraphics().DpiX) / 96f;
                 // 1120x660 at 96 dpi, scaled to the monitor's DPI.
                 ClientSize = new Size((int)Math.Round(1120 * s), (int)Math.Round(660 * s));
                 CenterToScreen();
