@@ -378,7 +378,11 @@ namespace FentaVex
                     tray.ShowBalloonTip(8000);
                     return null;
 
-                case "crash.check":   return "{\"crashed\":false}";
+                case "crash.check":
+                    // StartGame writes LastCrash when the game exits with an error; crash.dismiss removes it.
+                    using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(OwnKey))
+                        if (k != null && k.GetValue("LastCrash") != null) return "{\"crashed\":true}";
+                    return "{\"crashed\":false}";
                 case "crash.dismiss":
                     using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(OwnKey)) k.DeleteValue("LastCrash", false);
                     return "{\"ok\":true}";
