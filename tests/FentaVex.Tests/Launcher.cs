@@ -35,6 +35,7 @@ namespace FentaVex.Tests
             if (!portalUp) return;
             portal = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs/portal/server.py") + "\" " + port + " \"" + Www + "\"")
                                    { UseShellExecute = false, RedirectStandardError = true });
+            portal.BeginErrorReadLine();   // its request log, drained so it never blocks
             for (int i = 0; i < 100; i++)
                 try { new TcpClient("127.0.0.1", port).Close(); break; } catch { Thread.Sleep(100); }
         }
