@@ -82,6 +82,13 @@ namespace FentaVex.Tests
 
         public bool Exited(int seconds) { return app.WaitForExit(seconds * 1000); }
 
+        // The --result report, once the launcher has written it.
+        public static string Result(string path)
+        {
+            Until(() => File.Exists(path) && new FileInfo(path).Length > 0);
+            return File.ReadAllText(path);
+        }
+
         public static void Until(Func<bool> done, int seconds = 60)
         {
             for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(200))

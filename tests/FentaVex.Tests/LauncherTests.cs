@@ -53,10 +53,9 @@ namespace FentaVex.Tests
             using (var l = new Launcher())
             {
                 l.Start("--result r.json", null, "WEBVIEW2_MISSING", "1");
-                string r = Path.Combine(l.Game, "r.json");
-                Launcher.Until(() => File.Exists(r));
-                Assert.Contains("\"phase\":\"done\",\"canPlay\":true", File.ReadAllText(r));
-                Assert.Equal(new[] { "Data/Item.bmd", "Data/Text.bmd", "Main.exe", "config.ini" }, Files(File.ReadAllText(r)));
+                string r = Launcher.Result(Path.Combine(l.Game, "r.json"));
+                Assert.Contains("\"phase\":\"done\",\"canPlay\":true", r);
+                Assert.Equal(new[] { "Data/Item.bmd", "Data/Text.bmd", "Main.exe", "config.ini" }, Files(r));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(l.Www, "patch/Data/Item.bmd")), File.ReadAllBytes(Path.Combine(l.Game, "Data", "Item.bmd")));
             }
         }
@@ -87,8 +86,7 @@ namespace FentaVex.Tests
             {
                 string r = Path.Combine(l.Dir, "r.json");
                 l.Start("--dry-run --result \"" + r + "\"", null, "WEBVIEW2_MISSING", "1");
-                Launcher.Until(() => File.Exists(r));
-                Assert.Equal(4, Files(File.ReadAllText(r)).Length);
+                Assert.Equal(4, Files(Launcher.Result(r)).Length);
                 Assert.Equal(new[] { "Launcher.ini" }, Directory.GetFileSystemEntries(l.Game).Select(Path.GetFileName));
             }
         }
@@ -99,9 +97,7 @@ namespace FentaVex.Tests
             using (var l = new Launcher(portalUp: false))
             {
                 l.Start("--result r.json", null, "WEBVIEW2_MISSING", "1");
-                string r = Path.Combine(l.Game, "r.json");
-                Launcher.Until(() => File.Exists(r));
-                Assert.Matches("^{\"phase\":\"error\",\"message\":\".+\",\"canPlay\":false}$", File.ReadAllText(r));
+                Assert.Matches("^{\"phase\":\"error\",\"message\":\".+\",\"canPlay\":false}$", Launcher.Result(Path.Combine(l.Game, "r.json")));
             }
         }
 
@@ -124,7 +120,7 @@ namespace FentaVex.Tests
                 using (var md5 = MD5.Create())
                     Assert.Equal(md5.ComputeHash(File.ReadAllBytes(Path.Combine(l.Www, "patch/FentaVex.exe"))), md5.ComputeHash(File.ReadAllBytes(exe)));
                 Assert.False(File.Exists(Path.Combine(l.Game, "FentaVex.exe")));
-                Assert.Contains("\"phase\":\"done\"", File.ReadAllText(Path.Combine(l.Game, "r.json")));
+                Assert.Contains("\"phase\":\"done\"", Launcher.Result(Path.Combine(l.Game, "r.json")));
                 l.Send("{\"id\":3,\"method\":\"win.close\"}");
             }
         }
