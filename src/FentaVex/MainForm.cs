@@ -98,8 +98,9 @@ namespace FentaVex
                 // 1120x660 at 96 dpi, scaled to the monitor's DPI.
                 ClientSize = new Size((int)Math.Round(1120 * s), (int)Math.Round(660 * s));
                 CenterToScreen();
-                int dark = 2;
-                try { DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { }
+                // Attribute 33 is the corner preference; 2 asks Windows 11 for round corners.
+                int round = 2;
+                try { DwmSetWindowAttribute(Handle, 33, ref round, 4); } catch { }
                 MakeShortcut();
                 await InitWeb();
             };
@@ -173,14 +174,14 @@ namespace FentaVex
                 string p;
                 try { p = Uri.UnescapeDataString(new Uri(e.Request.Uri).AbsolutePath); }
                 catch { p = ""; }
-                string manifest;
-                if (!names.TryGetValue(p, out manifest))
+                string resource;
+                if (!names.TryGetValue(p, out resource))
                 { e.Response = core.Environment.CreateWebResourceResponse(null, 404, "Not Found", ""); return; }
 
                 var ms = new MemoryStream();
-                using (var s2 = asm.GetManifestResourceStream(manifest)) s2.CopyTo(ms);
+                using (var s2 = asm.GetManifestResourceStream(resource)) s2.CopyTo(ms);
                 ms.Position = 0;
-                e.Response = core.Environment.CreateWebResourceResponse((Stream)ms, 200, "OK",
+                e.Response = core.Environment.CreateWebResourceResponse(ms, 200, "OK",
                     "Content-Type: " + Mime(p) + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff");
             };
         }
