@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -51,7 +52,7 @@ namespace FentaVex
             site.LinkClicked += (s, e) => { try { Process.Start("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); } catch { } };
             Controls.AddRange(new Control[] { title, note, status, bar, play, retry, site });
 
-            // База берём из Base=, если стоит в лончере.
+            // Адрес портала берём из Base= в Launcher.ini, если он там задан.
             string baseUrl = "https://game.example/";
             string ini = Path.Combine(opt.GameDir, "Launcher.ini");
             if (File.Exists(ini))
@@ -59,7 +60,7 @@ namespace FentaVex
                     if (l.StartsWith("Base=")) baseUrl = l.Substring(5).Trim().TrimEnd('/') + "/";
 
             updater = new Updater(opt.GameDir, baseUrl, opt.DryRun,
-                d => { try { BeginInvoke(new Action(() => Show(d))); } catch { } });
+                d => { try { BeginInvoke(new Action(() => ShowUpdate(d))); } catch { } });
             updater.NoSelfUpdate = opt.NoSelfUpdate;
             updater.Restart = () => { try { BeginInvoke(new Action(() => Close())); } catch { } };
 
@@ -79,12 +80,12 @@ namespace FentaVex
             play.BackColor = on ? Color.FromArgb(226, 145, 63) : Color.FromArgb(60, 62, 72);
         }
 
-        private void Show(System.Collections.Generic.Dictionary<string, object> d)
+        private void ShowUpdate(Dictionary<string, object> d)
         {
             string ph = Convert.ToString(d["phase"]);
             double pct = d.ContainsKey("pct") ? Convert.ToDouble(d["pct"]) : 0;
             bar.Style = (ph == "connect" ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous);
-            bar.Value = Math.Max(0, Math.Min(1000, (int)(pct * 1000)));
+            bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(pct * bar.Maximum)));
             if (opt.ResultFile != null && (ph == "done" || ph == "error"))
             {
                 try { File.WriteAllText(opt.ResultFile, new JavaScriptSerializer().Serialize(d)); } catch { }
@@ -98,7 +99,7 @@ namespace FentaVex
                     status.Text = "Downloading " + d["n"] + " of " + d["of"] + "  (" + (int)(pct * 100) + "%)";
                     break;
                 case "done":
-                    bar.Value = 1000;
+                    bar.Value = bar.Maximum;
                     status.Text = "The game is up to date.";
                     SetPlay(d.ContainsKey("canPlay") && (bool)d["canPlay"]);
                     break;
